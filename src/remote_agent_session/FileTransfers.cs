@@ -277,7 +277,7 @@ public sealed class FileTransfers
         {
             // Shared read/write/delete lets files in use by other programs still be sent; size is
             // taken once, and a file that shrinks is caught by the zero-read check.
-            await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete,
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete,
                 ChunkSize, useAsync: true);
             var size = fs.Length;
             await _peer.SendJsonAsync(new { type = "file-offer", tid, name, size, fromAgent }, ct);

@@ -1,0 +1,74 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Text.Json;
+using remote_agent_session;
+using Xunit;
+
+namespace Agent.Tests;
+
+/// <summary>
+/// The technician's side of FileTransfers: records what the agent sends and, while Answers is
+/// set, accepts the agent's offers, collects their chunks and confirms each end with file-done.
+/// </summary>
+internal sealed class Technician : IPeerChannel
+{
+    // One tray for all tests: its balloons are posted to a loop that tests never run.
+    private static readonly Lazy<TrayUi> SharedTray = new(() => new TrayUi("pc-test", "Test", _ => { }));
+
+    private readonly BlockingCollection<JsonElement> _sent = new();
+
+    public Technician() => Agent = new FileTransfers(this, Tray, CancellationToken.None);
+
+    public static TrayUi Tray => SharedTray.Value;
+
+    public FileTransfers Agent { get; }
+
+    public bool Answers { get; set; } = true;
+
+    public ConcurrentDictionary<uint, MemoryStream> Received { get; } = new();
+
+    public static JsonElement Json(object message) => JsonSerializer.SerializeToElement(message);
+
+    public static byte[] Frame(uint tid, byte[] payload)
+    {
+        var frame = new byte[8 + payload.Length];
+        "RPF1"u8.CopyTo(frame);
+        BinaryPrimitives.WriteUInt32BigEndian(frame.AsSpan(4), tid);
+        payload.CopyTo(frame, 8);
+        return frame;
+    }
+
+    /// <summary>The agent's next message, which must be of the given type.</summary>
+    public JsonElement Next(string type)
+    {
+        Assert.True(_sent.TryTake(out var msg, TimeSpan.FromSeconds(10)), "no " + type);
+        Assert.Equal(type, msg.GetProperty("type").GetString());
+        return msg;
+    }
+
+    public bool SentMore(TimeSpan wait) => _sent.TryTake(out _, wait) || !Received.IsEmpty;
+
+    public async Task SendJsonAsync(object message, CancellationToken ct)
+    {
+        var msg = Json(message);
+        _sent.Add(msg);
+        if (!Answers) return;
+        var tid = msg.TryGetProperty("tid", out var t) ? t.GetUInt32() : 0;
+        switch (msg.GetProperty("type").GetString())
+        {
+            case "file-offer":
+                await Agent.HandleAsync("file-accept", Json(new { tid }));
+                break;
+            case "file-end":
+                await Agent.HandleAsync("file-done", Json(new { tid }));
+                break;
+        }
+    }
+
+    public Task SendBinaryAsync(ReadOnlyMemory<byte> data, CancellationToken ct)
+    {
+        var tid = BinaryPrimitives.ReadUInt32BigEndian(data.Span.Slice(4, 4));
+        Received.GetOrAdd(tid, _ => new MemoryStream()).Write(data.Slice(8).ToArray(), 0, data.Length - 8);
+        return Task.CompletedTask;
+    }
+}
