@@ -12,8 +12,17 @@ namespace Agent.Tests;
 /// </summary>
 internal sealed class Technician : IPeerChannel
 {
-    // One tray for all tests: its balloons are posted to a loop that tests never run.
-    private static readonly Lazy<TrayUi> SharedTray = new(() => new TrayUi("pc-test", "Test", _ => { }));
+    // One tray for all tests, made on a thread of its own: creating its controls installs the
+    // WinForms context on the creating thread, which would stall a test's awaits. Its balloons
+    // are posted to that thread's loop, which never runs.
+    private static readonly Lazy<TrayUi> SharedTray = new(() =>
+    {
+        TrayUi? tray = null;
+        var thread = new Thread(() => tray = new TrayUi("pc-test", "Test", _ => { }));
+        thread.Start();
+        thread.Join();
+        return tray!;
+    });
 
     private readonly BlockingCollection<JsonElement> _sent = new();
 
