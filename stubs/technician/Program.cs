@@ -65,14 +65,16 @@ async Task OnChunkAsync(byte[] frame)
     if (frame.Length < 8 || Encoding.ASCII.GetString(frame, 0, 4) != "RPF1") return;
     var tid = BinaryPrimitives.ReadUInt32BigEndian(frame.AsSpan(4));
     if (!receiving.TryGetValue(tid, out var r)) return;
-    // Under the file's lock, since "cancel" may drop the download from the console meanwhile.
+    var received = r.Received + frame.Length - 8;
+    // Under the file's lock, since "cancel" may drop the download from the console meanwhile; the
+    // count is stored there too, so a dropped download is not put back.
     lock (r.File)
     {
         if (!receiving.ContainsKey(tid)) return;
         r.File.Write(frame, 8, frame.Length - 8);
+        receiving[tid] = (r.File, received);
     }
-    receiving[tid] = (r.File, r.Received + frame.Length - 8);
-    await SendAsync(new { type = "file-ack", tid, received = r.Received + frame.Length - 8 });
+    await SendAsync(new { type = "file-ack", tid, received });
 }
 
 async Task OnMessageAsync(JsonElement msg)
@@ -168,9 +170,12 @@ async Task ReadCommandsAsync()
                     break;
                 }
                 case "cancel":
-                    await SendAsync(new { type = "file-cancel", tid = uint.Parse(rest) });
-                    Drop(uint.Parse(rest));
+                {
+                    var tid = uint.Parse(rest);
+                    await SendAsync(new { type = "file-cancel", tid });
+                    Drop(tid);
                     break;
+                }
                 default:
                     Console.WriteLine("Komande: ls [putanja], put <fajl> [folder], get <putanja>, cancel <tid>");
                     break;
@@ -186,8 +191,12 @@ async Task ReadCommandsAsync()
 // An unfinished download is deleted rather than left looking complete.
 void Drop(uint tid)
 {
-    if (!receiving.TryRemove(tid, out var r)) return;
-    lock (r.File) r.File.Dispose();
+    if (!receiving.TryGetValue(tid, out var r)) return;
+    lock (r.File)
+    {
+        if (!receiving.TryRemove(tid, out _)) return;
+        r.File.Dispose();
+    }
     File.Delete(r.File.Name);
 }
 
