@@ -83,7 +83,7 @@ public sealed class FileTransfersTests : IDisposable
     }
 
     [Fact]
-    public async Task UserSendOffersAsAgentAndCancelEndsIt()
+    public async Task UserSendOffersAsAgentAndCancelOrRejectionEndsIt()
     {
         var file = Path.Combine(_dir, "racun.txt");
         File.WriteAllText(file, "racun");
@@ -99,6 +99,12 @@ public sealed class FileTransfersTests : IDisposable
         // An accept after the cancel finds no transfer, so nothing more is sent.
         await _technician.Agent.HandleAsync("file-accept", Json(new { tid }));
         Assert.False(_technician.SentMore(TimeSpan.FromMilliseconds(500)));
+
+        // A rejection ends it too, and the user is shown the technician's reason.
+        _technician.Agent.SendFromUser(file);
+        var rejected = _technician.Next("file-offer").GetProperty("tid").GetUInt32();
+        await _technician.Agent.HandleAsync("file-error", Json(new { tid = rejected, error = "Nema mesta." }));
+        Assert.True(ShowsBalloon("racun.txt: Nema mesta."));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Text.Json;
+using System.Windows.Forms;
 using remote_agent_session;
 using Xunit;
 
@@ -13,16 +14,25 @@ namespace Agent.Tests;
 internal sealed class Technician : IPeerChannel
 {
     // One tray for all tests, made on a thread of its own: creating its controls installs the
-    // WinForms context on the creating thread, which would stall a test's awaits. Its balloons
-    // are posted to that thread's loop, which never runs.
+    // WinForms context on the creating thread, which would stall a test's awaits. That thread then
+    // runs the loop that shows its balloons.
     private static readonly Lazy<TrayUi> SharedTray = new(() =>
     {
         TrayUi? tray = null;
-        var thread = new Thread(() => tray = new TrayUi("pc-test", "Test", _ => { }));
+        using var made = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            tray = new TrayUi("pc-test", "Test", _ => { });
+            _trayContext = SynchronizationContext.Current;
+            made.Set();
+            Application.Run();
+        }) { IsBackground = true };
         thread.Start();
-        thread.Join();
+        made.Wait();
         return tray!;
     });
+
+    private static SynchronizationContext? _trayContext;
 
     private readonly BlockingCollection<JsonElement> _sent = new();
 
@@ -54,6 +64,14 @@ internal sealed class Technician : IPeerChannel
         Assert.Equal(type, msg.GetProperty("type").GetString());
         return msg;
     }
+
+    /// <summary>Whether a balloon with this text shows within 10 s; Mono shows each balloon as a form.</summary>
+    public static bool ShowsBalloon(string text) => SpinWait.SpinUntil(() =>
+    {
+        var shown = false;
+        _trayContext!.Send(_ => shown = Application.OpenForms.Cast<Form>().Any(f => f.Text == text), null);
+        return shown;
+    }, TimeSpan.FromSeconds(10));
 
     public bool SentMore(TimeSpan wait) => _sent.TryTake(out _, wait) || !Received.IsEmpty;
 

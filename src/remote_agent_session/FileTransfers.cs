@@ -315,7 +315,10 @@ public sealed class FileTransfers
         }
         catch (OperationCanceledException) when (outgoing.Cts.IsCancellationRequested && !_connection.IsCancellationRequested)
         {
-            if (fromAgent) _tray.NotifyFile("Slanje je otkazano", name, null);
+            // A file-error cancels as well; only a cancel leaves "otkazano" as the reason.
+            var reason = await outgoing.Finished.Task;
+            if (fromAgent && reason == "otkazano") _tray.NotifyFile("Slanje je otkazano", name, null);
+            else if (fromAgent) _tray.NotifyFile("Slanje nije uspelo", name + ": " + reason, null);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
