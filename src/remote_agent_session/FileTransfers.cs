@@ -21,6 +21,8 @@ public sealed class FileTransfers
     private const long Window = 4L * 1024 * 1024;
     private const long AckEvery = 256L * 1024;
     private const int MaxListEntries = 5000;
+    // The reason a cancel without an error text leaves, which tells it apart from a file-error.
+    private const string Cancelled = "otkazano";
 
     private static readonly byte[] Magic = "RPF1"u8.ToArray();
 
@@ -88,7 +90,7 @@ public sealed class FileTransfers
             case "file-error":
             case "file-cancel":
             {
-                var error = Str(msg, "error") ?? "otkazano";
+                var error = Str(msg, "error") ?? Cancelled;
                 if (_outgoing.TryGetValue(tid, out var o))
                 {
                     o.Finished.TrySetResult(error);
@@ -315,9 +317,9 @@ public sealed class FileTransfers
         }
         catch (OperationCanceledException) when (outgoing.Cts.IsCancellationRequested && !_connection.IsCancellationRequested)
         {
-            // A file-error cancels as well; only a cancel leaves "otkazano" as the reason.
+            // A file-error cancels as well; only a cancel leaves Cancelled as the reason.
             var reason = await outgoing.Finished.Task;
-            if (fromAgent && reason == "otkazano") _tray.NotifyFile("Slanje je otkazano", name, null);
+            if (fromAgent && reason == Cancelled) _tray.NotifyFile("Slanje je otkazano", name, null);
             else if (fromAgent) _tray.NotifyFile("Slanje nije uspelo", name + ": " + reason, null);
         }
         catch (Exception e) when (e is not OperationCanceledException)
