@@ -254,7 +254,7 @@ public sealed class FileTransfers
     {
         // Top bit set keeps agent tids in 0x80000001 and up; the counter is static so ids stay
         // unique across instances, and unchecked lets it wrap.
-        var tid = unchecked((uint)(0x8000_0000u | (uint)Interlocked.Increment(ref _agentTid)));
+        var tid = unchecked(0x8000_0000u | (uint)Interlocked.Increment(ref _agentTid));
         _ = Task.Run(async () =>
         {
             try
