@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
+using remote_agent_session;
 using Xunit;
 using static Agent.Tests.Technician;
 
@@ -44,8 +45,8 @@ public sealed class FileTransfersTests : IDisposable
         {
             await _technician.Agent.HandleAsync("file-offer", Json(new { tid, name = "izvod.pdf", size = data.Length, dest = _dir }));
             _technician.Next("file-accept");
-            for (var at = 0; at < data.Length; at += 64 * 1024)
-                await _technician.Agent.HandleChunkAsync(Frame(tid, data.Skip(at).Take(64 * 1024).ToArray()));
+            for (var at = 0; at < data.Length; at += FileTransfers.ChunkSize)
+                await _technician.Agent.HandleChunkAsync(Frame(tid, data.Skip(at).Take(FileTransfers.ChunkSize).ToArray()));
             Assert.Equal(data.Length, _technician.Next("file-ack").GetProperty("received").GetInt64());
             await _technician.Agent.HandleAsync("file-end", Json(new { tid }));
             var final = _technician.Next("file-done").GetProperty("finalPath").GetString()!;
